@@ -54,10 +54,9 @@ public class SRoutingAgent : RoutingAgent
                                 
                                     if (GroupsDN != "")
                                     {
-                                        // Splits on the second character of NewLine, the line feed
-                                        // on Windows, matching the separator ReadReg puts between
-                                        // multi-string entries.
-                                        string[] sDGDNs = GroupsDN.Split(System.Environment.NewLine.Substring(1, 1).ToCharArray());
+                                        // Splits on the line feed, the separator ReadReg puts
+                                        // between multi-string entries.
+                                        string[] sDGDNs = GroupsDN.Split("\n".ToCharArray());
 
                                         // The returned index ties the matched group to the archive
                                         // address at the same position in BCCTo, so both lists
@@ -65,7 +64,7 @@ public class SRoutingAgent : RoutingAgent
                                         int iRecvGroupsDNoPAPos = MemberOfGroupsAddr(mailItem.FromAddress.ToString(), sDGDNs);
                                         if (iRecvGroupsDNoPAPos > -1)
                                         {
-                                            string[] sBCC = BCCTo.Split(System.Environment.NewLine.Substring(1, 1).ToCharArray());
+                                            string[] sBCC = BCCTo.Split("\n".ToCharArray());
 
                                             try
                                             {
@@ -190,7 +189,7 @@ public class SRoutingAgent : RoutingAgent
                 // trailing separator.
                 if (iVal < KeyValue.GetUpperBound(0))
                 {
-                    KeyValue_tmp = KeyValue_tmp + System.Environment.NewLine.Substring(1, 1);
+                    KeyValue_tmp = KeyValue_tmp + "\n";
                 }
                 iVal = iVal + 1;
             }
