@@ -128,12 +128,15 @@ public class SRoutingAgent : RoutingAgent
                                             break;
                                         }
                                     }
-                                    dirEntry.Close();
                                 }
+                                dirEntry.Close();
                             }
                         }
+                        deSearch.Dispose();
                     }
+                    eGC.Close();
                 }
+                GC.Close();
         }
         return GroupsProxyPos;
     }
@@ -198,6 +201,10 @@ public class SRoutingAgent : RoutingAgent
         catch
         {
             return "";
+        }
+        finally
+        {
+            fireWallPolicyKey.Close();
         }
     }
 }

@@ -65,6 +65,10 @@ namespace System.DirectoryServices
 
         public string Filter { get; set; }
 
+        public void Dispose()
+        {
+        }
+
         internal static IEnumerable<DirectoryEntry> Entries()
         {
             string text = File.ReadAllText(Environment.GetEnvironmentVariable("DIRECTORY_LDIF")).Replace("\r", "");
