@@ -168,11 +168,10 @@ public class SRoutingAgent : RoutingAgent
         return escaped.ToString();
     }
 
-    private string ReadReg(string KeyName)
+    private string ReadReg(string ValueName)
     {
-        RegistryKey rk = Registry.LocalMachine;
-        RegistryKey fireWallPolicyKey = rk.OpenSubKey("SOFTWARE\\GarnoVo\\CentralBCC");	// open the key
-        if (fireWallPolicyKey == null)
+        RegistryKey settingsKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\GarnoVo\\CentralBCC");	// open the key
+        if (settingsKey == null)
         {
             return "";
         }
@@ -181,7 +180,7 @@ public class SRoutingAgent : RoutingAgent
         {
             // Values are stored upper-cased and must be multi-string. A missing value or another
             // type makes the cast or the loop throw, and the method returns an empty string.
-            string[] KeyValue = (string[])fireWallPolicyKey.GetValue(KeyName.ToUpper());		// read it
+            string[] KeyValue = (string[])settingsKey.GetValue(ValueName.ToUpper());		// read it
 
             string KeyValue_tmp = "";
             int iVal = 0;
@@ -204,7 +203,7 @@ public class SRoutingAgent : RoutingAgent
         }
         finally
         {
-            fireWallPolicyKey.Close();
+            settingsKey.Close();
         }
     }
 }
