@@ -61,8 +61,8 @@ public class SRoutingAgent : RoutingAgent
                                         // The returned index ties the matched group to the archive
                                         // address at the same position in BCCTo, so both lists
                                         // must stay in the same order.
-                                        int iRecvGroupsDNoPAPos = MemberOfGroupsAddr(mailItem.FromAddress.ToString(), sDGDNs);
-                                        if (iRecvGroupsDNoPAPos > -1)
+                                        int GroupsProxyPos = MemberOfGroupsAddr(mailItem.FromAddress.ToString(), sDGDNs);
+                                        if (GroupsProxyPos > -1)
                                         {
                                             string[] sBCC = BCCTo.Split("\n".ToCharArray());
 
@@ -71,7 +71,7 @@ public class SRoutingAgent : RoutingAgent
                                                 // If BCCTo has fewer entries than GroupsDN, indexing
                                                 // throws here and no copy is added, yet the subject
                                                 // is still tagged below.
-                                                RoutingAddress BCC = new RoutingAddress(sBCC[iRecvGroupsDNoPAPos]);
+                                                RoutingAddress BCC = new RoutingAddress(sBCC[GroupsProxyPos]);
                                                 mailItem.Recipients.Add(BCC);
                                             }
                                             catch { };
